@@ -72,7 +72,7 @@ namespace pptxml
                 Boolean isImageFind = false;
                 // This is parsed outside the try, so a missing or non-numeric value is not caught
                 // below.
-                int imageQuality = Int32.Parse(args[2]);
+                uint imageQuality = UInt32.Parse(args[2]);
                 try
                 {
                     using (ZipFile zipFile = new ZipFile(args[0]))
