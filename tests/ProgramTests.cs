@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -9,14 +10,16 @@ using Xunit;
 
 namespace pptxml.Tests
 {
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         private readonly string dir = Directory.CreateTempSubdirectory("pptxml-tests").FullName;
+
+        public void Dispose() => Directory.Delete(dir, true);
 
         // Runs the built program as its users do, from the test's output folder.
         private static int Run(params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = System.AppContext.BaseDirectory };
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory };
             start.ArgumentList.Add("pptxml.dll");
             foreach (string arg in args)
             {
