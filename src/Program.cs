@@ -58,7 +58,7 @@ namespace pptxml
         static void Main(string[] args)
         {
             // args[0] is the input, args[1] is the output path and args[2] is the quality.
-            if (args.Length > 0 && File.Exists(args[0]))
+            if (args.Length > 2 && File.Exists(args[0]))
             {
                 string tempPath = Path.GetTempPath();
                 //insert temp text
@@ -70,8 +70,7 @@ namespace pptxml
                     File.Create(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt").Close();
                 }
                 Boolean isImageFind = false;
-                // This is parsed outside the try, so a missing or non-numeric value is not caught
-                // below.
+                // This is parsed outside the try, so a non-numeric value is not caught below.
                 uint imageQuality = UInt32.Parse(args[2]);
                 try
                 {
@@ -121,6 +120,7 @@ namespace pptxml
                                                     // overwritten at 108.
                                                     Image img = Image.FromStream(stream);
                                                     img.Save(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".png");
+                                                    img.Dispose();
                                                     //converts image with given quality level
                                                     using (var image = new MagickImage(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".png"))
                                                     {
@@ -232,12 +232,17 @@ namespace pptxml
                 }
                 catch (Exception ex)
                 {
-                    // Any failure stops further edits, but the copy below still runs with whatever
-                    // state args[0] has reached.
+                    // Any failure stops further edits, is reported and skips the copy below; args[0]
+                    // keeps whatever state it has reached.
                     string exceptionMessage = ex.Message;
+                    Console.Error.WriteLine(exceptionMessage);
+                    Environment.ExitCode = 1;
                 }
                 //output file
-                System.IO.File.Copy(args[0], args[1], true);
+                if (Environment.ExitCode == 0)
+                {
+                    System.IO.File.Copy(args[0], args[1], true);
+                }
                 // Removes the marker file created at 61.
                 if (File.Exists(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt"))
                 {

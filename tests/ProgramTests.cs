@@ -125,17 +125,20 @@ namespace pptxml.Tests
         }
 
         [Fact]
-        public void MissingInputWritesNothingAndANonZipIsCopied()
+        public void MissingInputOrArgumentsWriteNothingAndANonZipFails()
         {
             string missingOutput = Path.Combine(dir, "missing-out.pptx");
             Assert.Equal(0, Run(Path.Combine(dir, "missing.pptx"), missingOutput, "75"));
             Assert.False(File.Exists(missingOutput));
 
-            string input = Path.Combine(dir, "plain.pptx");
+            string input = Path.Combine(dir, "plain-" + Guid.NewGuid() + ".pptx");
             File.WriteAllText(input, "not a zip archive");
+            Assert.Equal(0, Run(input));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(input) + ".txt")));
+
             string output = Path.Combine(dir, "plain-out.pptx");
-            Assert.Equal(0, Run(input, output, "75"));
-            Assert.Equal(File.ReadAllBytes(input), File.ReadAllBytes(output));
+            Assert.Equal(1, Run(input, output, "75"));
+            Assert.False(File.Exists(output));
         }
     }
 }
