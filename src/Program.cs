@@ -15,10 +15,10 @@ namespace pptxml
         /// Supplies a string to ZipFile.Add as UTF-8 bytes without a byte order mark. A null string
         /// gives a null stream.
         /// </summary>
-        private class StateDataSource : IStaticDataSource
+        private class StringDataSource : IStaticDataSource
         {
             private string source;
-            public StateDataSource(string source)
+            public StringDataSource(string source)
             {
                 this.source = source;
             }
@@ -220,7 +220,7 @@ namespace pptxml
                                             if (String.Empty != strText)
                                             {
                                                 zipFile.BeginUpdate();
-                                                zipFile.Add(new StateDataSource(cleanStringEmpty(strText)), strName);
+                                                zipFile.Add(new StringDataSource(cleanStringEmpty(strText)), strName);
                                                 zipFile.CommitUpdate();
                                             }
                                         }
