@@ -43,7 +43,7 @@ namespace pptxml
             {
                 StringBuilder sb = new StringBuilder();
                 string[] split = { "</p><p>" };
-                string[] res = str.ToString().Split(split, StringSplitOptions.RemoveEmptyEntries);
+                string[] res = str.Split(split, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < res.Length; i++)
                 {
                     sb.Append(res[i].Trim());
@@ -92,9 +92,9 @@ namespace pptxml
                         zipFile.BeginUpdate();
                         zipFile.Add(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt");
                         zipFile.CommitUpdate();
-                        foreach (object item in zipFile)
+                        foreach (ZipEntry item in zipFile)
                         {
-                            string strName = ((ZipEntry)item).Name;
+                            string strName = item.Name;
                             // The content-types part is never rewritten, even when XML cleaning
                             // runs.
                             if (strName != "[Content_Types].xml")
@@ -234,8 +234,7 @@ namespace pptxml
                 {
                     // Any failure stops further edits, is reported and skips the copy below; args[0]
                     // keeps whatever state it has reached.
-                    string exceptionMessage = ex.Message;
-                    Console.Error.WriteLine(exceptionMessage);
+                    Console.Error.WriteLine(ex.Message);
                     Environment.ExitCode = 1;
                 }
                 //output file
