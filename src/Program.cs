@@ -63,7 +63,7 @@ namespace pptxml
                 string tempPath = Path.GetTempPath();
                 //insert temp text
                 string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(args[0]);
-                // An empty text file named after the input is added to the archive at 79 and
+                // An empty text file named after the input is added to the archive below and
                 // deleted at the end.
                 if (!File.Exists(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt"))
                 {
@@ -77,7 +77,7 @@ namespace pptxml
                     using (ZipFile zipFile = new ZipFile(args[0]))
                     {
                         // Only the "image1" names are probed. A match on any of these six decides
-                        // whether XML parts are cleaned at 166.
+                        // whether XML parts are cleaned below.
                         int nImagePPT = zipFile.FindEntry(@"ppt/media/image1.jpeg", false);
                         int jImagePPT = zipFile.FindEntry(@"ppt/media/image1.jpg", false);
                         int nImageWord = zipFile.FindEntry(@"word/media/image1.png", false);
@@ -117,7 +117,7 @@ namespace pptxml
                                                 {
                                                     // The PNG goes through System.Drawing into a temp
                                                     // file before Magick reads it. That file is
-                                                    // overwritten at 108.
+                                                    // overwritten by the Magick output.
                                                     Image img = Image.FromStream(stream);
                                                     img.Save(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".png");
                                                     img.Dispose();
@@ -211,7 +211,7 @@ namespace pptxml
                                                 using (StreamReader sr = new StreamReader(stream))
                                                 {
                                                     // StreamReader detects a byte order mark here. The
-                                                    // rewrite at 182 is UTF-8 without one.
+                                                    // rewrite below is UTF-8 without one.
                                                     strText = sr.ReadToEnd();
                                                 }
                                             }
@@ -242,7 +242,7 @@ namespace pptxml
                 {
                     System.IO.File.Copy(args[0], args[1], true);
                 }
-                // Removes the marker file created at 61.
+                // Removes the marker file created above.
                 if (File.Exists(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt"))
                 {
                     File.Delete(Path.GetFullPath(tempPath) + fileNameWithoutExtension + ".txt");
