@@ -78,12 +78,12 @@ namespace pptxml
                     {
                         // Only the "image1" names are probed. A match on any of these six decides
                         // whether XML parts are cleaned below.
-                        int nImagePPT = zipFile.FindEntry(@"ppt/media/image1.jpeg", false);
-                        int jImagePPT = zipFile.FindEntry(@"ppt/media/image1.jpg", false);
-                        int nImageWord = zipFile.FindEntry(@"word/media/image1.png", false);
-                        int nImageWord2 = zipFile.FindEntry(@"word/media/image1.jpeg", false);
-                        int nImageWord3 = zipFile.FindEntry(@"word/media/image1.jpg", false);
-                        if (zipFile.FindEntry(@"ppt/media/image1.png", false) != -1 || nImagePPT != -1 || jImagePPT != -1 || nImageWord != -1 || nImageWord2 != -1 || nImageWord3 != -1)
+                        int pptJpegIndex = zipFile.FindEntry(@"ppt/media/image1.jpeg", false);
+                        int pptJpgIndex = zipFile.FindEntry(@"ppt/media/image1.jpg", false);
+                        int wordPngIndex = zipFile.FindEntry(@"word/media/image1.png", false);
+                        int wordJpegIndex = zipFile.FindEntry(@"word/media/image1.jpeg", false);
+                        int wordJpgIndex = zipFile.FindEntry(@"word/media/image1.jpg", false);
+                        if (zipFile.FindEntry(@"ppt/media/image1.png", false) != -1 || pptJpegIndex != -1 || pptJpgIndex != -1 || wordPngIndex != -1 || wordJpegIndex != -1 || wordJpgIndex != -1)
                         {
                             isImageFind = true;
                         }
